@@ -965,8 +965,7 @@ namespace GSDeviceMonitor
         /// <returns>true if the backend answered</returns>
         private bool checkConnectionToDevice()
         {
-            // Up to 100 connection attempts while the backend starts. After a connect attempt that
-            // throws, the next attempt follows immediately.
+            // Up to 100 connection attempts while the backend starts, one second apart.
             TcpClient client = new TcpClient();
             int count; // retry count
             for (count = 0; count < 100; count++)
@@ -979,6 +978,7 @@ namespace GSDeviceMonitor
                 }
                 catch
                 {
+                    Thread.Sleep(1000);
                     continue;
                 }
                 if (client.Connected)

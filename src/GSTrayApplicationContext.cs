@@ -157,10 +157,11 @@ namespace GSDeviceMonitor
             // Bring up the context menu on left click
             if (e.Button == MouseButtons.Left)
             {
-                // Calls NotifyIcon's non-public ShowContextMenu. GetMethod returns null if it is
-                // absent, and Invoke would then throw.
+                // Calls NotifyIcon's non-public ShowContextMenu. Where the framework has none, the
+                // menu is shown at the cursor.
                 MethodInfo mi = typeof(NotifyIcon).GetMethod("ShowContextMenu", BindingFlags.Instance | BindingFlags.NonPublic);
-                mi.Invoke(trayApp, null);
+                if (mi != null) mi.Invoke(trayApp, null);
+                else trayApp.ContextMenuStrip.Show(Cursor.Position);
             }
         }
 
