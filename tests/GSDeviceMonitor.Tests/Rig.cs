@@ -103,20 +103,15 @@ namespace GSDeviceMonitor.Tests
         {
             foreach (GSDeviceController controller in controllers)
             {
-                Kill(controller);
+                controller.KillAllProcesses();
+                foreach (DeviceInfo info in controller.devices.Values)
+                {
+                    info.Backend.WaitForExit();
+                }
             }
             foreach (GSTrayApplicationContext tray in trays)
             {
                 tray.Dispose();
-            }
-        }
-
-        public static void Kill(GSDeviceController controller)
-        {
-            controller.KillAllProcesses();
-            foreach (DeviceInfo info in controller.devices.Values)
-            {
-                info.Backend.WaitForExit();
             }
         }
     }
