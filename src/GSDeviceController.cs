@@ -670,8 +670,10 @@ namespace GSDeviceMonitor
             ctrlEndPt.Value = 0;
             ctrlEndPt.Index = 0;
 
-            Byte[] statusBuffer = new Byte[lengthOfGetFPGAProgramStatus];
-            if (!ctrlEndPt.XferData(ref statusBuffer, ref lengthOfGetFPGAProgramStatus))
+            // XferData sets the length to the bytes read, so it gets a copy of the expected length.
+            int statusLength = lengthOfGetFPGAProgramStatus;
+            Byte[] statusBuffer = new Byte[statusLength];
+            if (!ctrlEndPt.XferData(ref statusBuffer, ref statusLength))
             {
                 return false;
             }
@@ -807,8 +809,7 @@ namespace GSDeviceMonitor
 
                 // Default the Scpi port to look up what port to assign
                 var scpiPort = "59001";
-                // Every backend started gets the same port: the file value if valid, otherwise
-                // 59001.
+                // The first backend gets the file value if valid, otherwise 59001.
                 ScpiPort = 59001;
 
                 if (File.Exists(ScpiPortConfigFile))
@@ -845,6 +846,11 @@ namespace GSDeviceMonitor
                     {
                         // Do nothing
                     }
+                }
+                // Each further backend gets the next port up that no running backend holds.
+                while (devices.Values.Any(d => d.Port == scpiPort))
+                {
+                    scpiPort = (++ScpiPort).ToString();
                 }
                 info.Port = scpiPort;
 
@@ -988,21 +994,25 @@ namespace GSDeviceMonitor
                 Thread.Sleep(1000);
             }
 
-            if (client == null || client.Connected == false) return false; // return false if connection was never established
+            if (client == null || client.Connected == false) // return false if connection was never established
+            {
+                client.Close();
+                return false;
+            }
 
             // Send an *IDN? to get a response from the package      
             Byte[] sendBytes = Encoding.ASCII.GetBytes("*IDN?\n");
             NetworkStream stream = client.GetStream();
 
-            stream.Write(sendBytes, 0, sendBytes.Length);
-
-            // A read that exceeds the 60 s timeout surfaces as an IOException and counts as a
-            // failed check.
+            // A failed write, or a read that exceeds the 60 s timeout, surfaces as an IOException
+            // and counts as a failed check.
             stream.ReadTimeout = 60000;
             Byte[] rcvBytes = new Byte[10025]; // max of 10000 for c/s + char count + terminators
+            int received;
             try
             {
-                stream.Read(rcvBytes, 0, rcvBytes.Length);
+                stream.Write(sendBytes, 0, sendBytes.Length);
+                received = stream.Read(rcvBytes, 0, rcvBytes.Length);
             }
             catch (IOException)
             {
@@ -1012,7 +1022,7 @@ namespace GSDeviceMonitor
             }
 
 
-            String rcvStr = Encoding.ASCII.GetString(rcvBytes);
+            String rcvStr = Encoding.ASCII.GetString(rcvBytes, 0, received);
 
             if (String.IsNullOrEmpty(rcvStr)) // if we got nothing back, assume some problem with initialization and return false
             {

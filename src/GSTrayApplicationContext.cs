@@ -25,8 +25,8 @@ namespace GSDeviceMonitor
         private DetailForm detailForm;
 
         /// <summary>
-        /// HandleUSBEvents replaces this list on every attach or remove, and the attach and remove
-        /// handlers are registered on the list current at construction.
+        /// HandleUSBEvents disposes this list and replaces it on every attach or remove, and
+        /// UsbDeviceEventHandler registers the attach and remove handlers on the new list.
         /// </summary>
         private USBDeviceList usbDevices = new USBDeviceList(CyConst.DEVICES_CYUSB);
 
@@ -70,6 +70,10 @@ namespace GSDeviceMonitor
         private void UsbDeviceEventHandler(object sender, EventArgs e)
         {
             HandleUSBEvents();
+
+            // The new list takes over the attach/remove events of the disposed one
+            usbDevices.DeviceAttached += UsbDeviceEventHandler;
+            usbDevices.DeviceRemoved += UsbDeviceEventHandler;
         }
 
         /// <summary>
@@ -77,7 +81,8 @@ namespace GSDeviceMonitor
         /// </summary>
         private void HandleUSBEvents()
         {
-            // re-enumerate the list of usb devices
+            // re-enumerate the list of usb devices, releasing the old list and its device handles
+            usbDevices.Dispose();
             usbDevices = new USBDeviceList(CyConst.DEVICES_CYUSB);
 
             // Pass along the device list to the controller

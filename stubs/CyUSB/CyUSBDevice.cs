@@ -210,6 +210,8 @@ namespace CyUSB
             Dictionary<string, string> state = device.State();
             if (state == null)
             {
+                // Unplugged: nothing is transferred.
+                len = 0;
                 return false;
             }
             switch (ReqCode)
@@ -223,7 +225,12 @@ namespace CyUSB
                     Array.Copy(eeprom, Index, buf, 0, len);
                     return true;
                 case 0xB1 when Direction == 0x80:
-                    buf[0] = (byte)(state.ContainsKey("fpga") && state["fpga"] == "1" ? 1 : 0);
+                    // The status is one byte, sent when the request has room for it.
+                    len = Math.Min(len, 1);
+                    if (len == 1)
+                    {
+                        buf[0] = (byte)(state.ContainsKey("fpga") && state["fpga"] == "1" ? 1 : 0);
+                    }
                     return true;
                 case 0xB2 when Direction == 0x00:
                     device.fpgaAnnounced = BitConverter.ToUInt32(buf, 0);

@@ -23,7 +23,7 @@ namespace CyUSB
     /// timer on the UI thread compares that folder at each tick and raises DeviceRemoved and
     /// DeviceAttached, as the device-change window messages do for the real list.
     /// </summary>
-    public class USBDeviceList
+    public class USBDeviceList : IDisposable
     {
         private readonly string folder = Environment.GetEnvironmentVariable("CYUSB_DEVICES");
         private readonly List<CyUSBDevice> devices;
@@ -58,6 +58,19 @@ namespace CyUSB
         {
             add { removed += value; Watch(); }
             remove { removed -= value; }
+        }
+
+        /// <summary>
+        /// Stops watching: a disposed list raises no more events.
+        /// </summary>
+        public void Dispose()
+        {
+            attached = null;
+            removed = null;
+            if (timer != null)
+            {
+                timer.Dispose();
+            }
         }
 
         private void Watch()

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using GSDeviceMonitor;
 using Microsoft.Win32;
 using Xunit;
@@ -98,10 +99,17 @@ namespace GSDeviceMonitor.Tests
                 Assert.Equal(new[] { "Loading MA24500A firmware...", "Failed to load MA24500A firmware" }, rig.Messages);
 
                 File.Delete(boot);
-                rig.Plug("ma", "FF86", "MA24500A", "S2");
+                string ma = rig.Plug("ma", "FF86", "MA24500A", "S2");
                 rig.Messages.Clear();
                 Rig.Pass(controller);
                 Assert.Equal(new[] { "Failed to load MA24500A firmware" }, rig.Messages);
+
+                // Unplugged while the FPGA status is polled: that failed read must not spoil later reads.
+                Thread pass = new Thread(() => Rig.Pass(controller));
+                pass.Start();
+                Thread.Sleep(1000);
+                File.Delete(ma);
+                pass.Join();
 
                 rig.Plug("ma", "FF86", "MA24500A", "S2", "fpga=1");
                 rig.Messages.Clear();
@@ -149,18 +157,21 @@ namespace GSDeviceMonitor.Tests
         }
 
         [Fact]
-        public void OneConnectMessagePerModelKindPerPass()
+        public void EachBackendGetsItsOwnPortAndEachKindOneConnectMessage()
         {
             using (Rig rig = new Rig())
             {
                 rig.Plug("ma1", "FF86", "MA24500A", "S1");
                 rig.Plug("ma2", "FF86", "MA24500A", "S2");
                 rig.Plug("ms", "FF86", "MS2760A", "S3");
+                GSDeviceController controller = rig.Controller();
 
-                Rig.Pass(rig.Controller());
+                Rig.Pass(controller);
 
                 Assert.Equal(1, rig.Messages.Count(m => m == "MA24500A Power Master is ready"));
                 Assert.Equal(1, rig.Messages.Count(m => m == "MS2760A Spectrum Master is ready"));
+                Assert.Equal(new[] { "59001", "59002", "59003" }, controller.devices.Values.Select(d => d.Port));
+                Assert.DoesNotContain(controller.devices.Values, d => d.Backend.WaitForExit(500));
             }
         }
     }

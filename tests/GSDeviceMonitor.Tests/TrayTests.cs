@@ -26,6 +26,16 @@ namespace GSDeviceMonitor.Tests
             return Rig.Field<GSDeviceController>(tray, "deviceController").devices.Values.ToArray();
         }
 
+        private static void WaitForNodes(TreeView tree, int count)
+        {
+            Stopwatch waited = Stopwatch.StartNew();
+            while (tree.Nodes.Count != count && waited.ElapsedMilliseconds < 10000)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+        }
+
         [Fact]
         public void StartShowsMenuCheckedFromRegistryAndBringsUpAttachedInstruments()
         {
@@ -60,13 +70,13 @@ namespace GSDeviceMonitor.Tests
                 Assert.Equal(new[] { "Model: MA24500A", "Serial Num: S1", "VID_0B5B PID_FF86", backend, "SCPI Port: 59001" }, tree.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
 
                 File.Delete(ma);
-                Stopwatch waited = Stopwatch.StartNew();
-                while (tree.Nodes.Count != 1 && waited.ElapsedMilliseconds < 10000)
-                {
-                    Application.DoEvents();
-                    Thread.Sleep(20);
-                }
+                WaitForNodes(tree, 1);
                 Assert.Equal(new[] { "MS2760A Spectrum Master" }, tree.Nodes.Cast<TreeNode>().Select(n => n.Text));
+
+                // The list that replaced the first one reports the next attach.
+                rig.Plug("ma", "FF86", "MA24500A", "S1");
+                WaitForNodes(tree, 2);
+                Assert.Equal(2, tree.Nodes.Count);
             }
         }
 
