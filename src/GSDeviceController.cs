@@ -125,7 +125,7 @@ namespace GSDeviceMonitor
         private string JacuzziBootloaderPID = "FF87"; // USB code indicating FX3 is waiting for firmware image on the MS276XA
         private string loadedDevicePID = "FF86"; // USB code for both when firmware has been flashed
         private int lengthOfGetFPGAProgramStatus = 16; // length of the expected response back from the FPGA
-        private string missingRegistryKey = "Unable to locate backend software installation directory"; // message displayed if neither the MA24500A nor MS276XA backend software is installed
+        private string missingRegistryKeyMsg = "Unable to locate backend software installation directory"; // message displayed if neither the MA24500A nor MS276XA backend software is installed
         private string missingJacuzziInstallMsg = "MS276XA backend software not installed"; // message displayed if the MS276XA backend software is not installed
         private string missingGrayskullInstallMsg = "MA24500A backend software not installed"; // message displayed if the MA24500A backend software is not installed
         private string unexpectedModelNumberErrorMsg = "Model number not recognized: "; // message displayed if the model number is something other than MA24500A or MS276XA
@@ -291,7 +291,7 @@ namespace GSDeviceMonitor
 
             if (!softwareInstalled)
             {
-                display(missingRegistryKey);
+                display(missingRegistryKeyMsg);
             }
 
             // Enumerate list of connected USB devices
